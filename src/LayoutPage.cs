@@ -469,7 +469,7 @@ namespace TelroRel
                             {
                                 n++;
                                 var r = new RadioButton();
-                                r.Text = c;
+                                r.Content = c;
                                 r.GroupName = ctl.name;
                                 r.IsChecked = c == sel;
                                 r.TextColor = GetItemColor(ctl, AppColors.Text, 0);
@@ -937,7 +937,7 @@ namespace TelroRel
                     // control name, without prefix or "_n" suffix). A group with nothing checked
                     // posts no key.
                     if (rb.IsChecked)
-                        fields.Add(rb.GroupName, rb.Text);
+                        fields.Add(rb.GroupName, rb.Content.ToString());
                 }
                 else
                 {
