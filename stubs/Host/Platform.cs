@@ -185,7 +185,7 @@ namespace TelroRel.Host
 
         public IIsolatedStorageFile GetUserStoreForApplication()
         {
-            throw new NotSupportedException("no isolated storage on this host");
+            return new FolderStorage(Path.Combine(Common.ConfigPath, "Forms"));
         }
 
         public void OpenUriAction(Uri uri)
@@ -208,6 +208,50 @@ namespace TelroRel.Host
         public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint)
         {
             return new SizeRequest(new Size(100, 20));
+        }
+    }
+
+    /// <summary>
+    /// The store in which Xamarin.Forms caches downloaded images: a folder of the app's data.
+    /// </summary>
+    class FolderStorage : IIsolatedStorageFile
+    {
+        private readonly string root;
+
+        public FolderStorage(string root)
+        {
+            this.root = root;
+        }
+
+        public Task CreateDirectoryAsync(string path)
+        {
+            Directory.CreateDirectory(Path.Combine(root, path));
+            return Task.CompletedTask;
+        }
+
+        public Task<bool> GetDirectoryExistsAsync(string path)
+        {
+            return Task.FromResult(Directory.Exists(Path.Combine(root, path)));
+        }
+
+        public Task<bool> GetFileExistsAsync(string path)
+        {
+            return Task.FromResult(File.Exists(Path.Combine(root, path)));
+        }
+
+        public Task<DateTimeOffset> GetLastWriteTimeAsync(string path)
+        {
+            return Task.FromResult(new DateTimeOffset(File.GetLastWriteTime(Path.Combine(root, path))));
+        }
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access)
+        {
+            return OpenFileAsync(path, mode, access, FileShare.Read);
+        }
+
+        public Task<Stream> OpenFileAsync(string path, FileMode mode, FileAccess access, FileShare share)
+        {
+            return Task.FromResult((Stream)new FileStream(Path.Combine(root, path), mode, access, share));
         }
     }
 
