@@ -201,13 +201,17 @@ namespace TelroRel.Server
         }
 
         /// <summary>
-        /// What the member stored in a form, starting from the member's own data.
+        /// What the member stored in a form, starting from the form's fields and the member's
+        /// own data.
         /// </summary>
         private JsonObject Fields(JsonObject user, string form)
         {
             var key = user["benutzer"] + "/" + form;
             if (!stored.ContainsKey(key))
-                stored[key] = user.DeepClone().AsObject().Without("passwort");
+            {
+                stored[key] = forms[form]?["felder"]?.DeepClone().AsObject() ?? new JsonObject();
+                stored[key].Merge(user.DeepClone().AsObject().Without("passwort"));
+            }
             return stored[key];
         }
 
