@@ -2,7 +2,10 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
 using TelroRel.Host;
+using TelroRel.Server;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -10,21 +13,61 @@ using Xunit;
 namespace TelroRel.Tests
 {
     /// <summary>
-    /// The app started in the host, with its data folder in a temporary directory.
+    /// The app started in the host, with its data folder in a temporary directory, against the
+    /// portal started on a free port (or against nothing).
     /// </summary>
     public class Phone : IDisposable
     {
         public readonly string Data = Path.Combine(Path.GetTempPath(), "telrorel-" + Guid.NewGuid().ToString("N"));
+        public Portal Portal;
         public Screen Screen;
         public string Text;
+        public string Reports = "";
 
-        public Phone(string url = null, string token = null, bool iOS = false)
+        public Phone(bool server = false, string token = null, bool iOS = false)
         {
             Directory.CreateDirectory(Data);
             if (token != null)
                 File.WriteAllText(Path.Combine(Data, "token.txt"), token);
-            Screen = new Screen(url ?? "http://127.0.0.1:" + FreePort() + "/", Data, iOS);
+            Portal = new Portal(FreePort()) { Log = line => Reports += line + "\n" };
+            if (server)
+                Portal.Start();
+            Screen = new Screen(Portal.Url, Data, iOS);
             Text = Screen.Output();
+        }
+
+        /// <summary>
+        /// Logs in as anna; the member's start page shows.
+        /// </summary>
+        public Phone Login()
+        {
+            Do("type 1 anna", "type 2 verein", "tap 3");
+            return this;
+        }
+
+        /// <summary>
+        /// Taps the element whose line on the screen holds text.
+        /// </summary>
+        public string Tap(string text)
+        {
+            return Do("tap " + Number(text));
+        }
+
+        public string Number(string text)
+        {
+            var match = Regex.Match(Text, @"\[(\d+)\] [^\n]*" + Regex.Escape(text));
+            Assert.True(match.Success, "nicht auf dem Schirm: " + text + "\n" + Text);
+            return match.Groups[1].Value;
+        }
+
+        /// <summary>
+        /// Waits for what runs beside the main thread (icon downloads).
+        /// </summary>
+        public static bool Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 100 && !condition(); i++)
+                Thread.Sleep(50);
+            return condition();
         }
 
         public static int FreePort()
@@ -49,6 +92,7 @@ namespace TelroRel.Tests
         public void Dispose()
         {
             Screen.Dispose();
+            Portal.Dispose();
             Directory.Delete(Data, true);
         }
     }
