@@ -338,7 +338,7 @@ namespace TelroRel
                                 foreach (KeyValuePair<string, object> pair in postFields)
                                 {
                                     if (pair.Value is SearchBar)
-                                        (pair.Value as SearchBar).Text = Cal.SelectedDate.ToString("dd.MM.yyyy");
+                                        (pair.Value as SearchBar).Text = (sender as Xamarin.Plugin.Calendar.Controls.Calendar).SelectedDate.ToString("dd.MM.yyyy");
                                 }
                             }
                         };
@@ -731,7 +731,7 @@ namespace TelroRel
                                   var cell = new SwitchCell();
                                   cell.Text = itm.caption;
                                   // A non-empty details value means the switch starts on.
-                                  cell.On = itm.details != "";
+                                  cell.On = !string.IsNullOrEmpty(itm.details);
                                   this.postFields.Add(itm.id, cell);
                                   tableSectionChk.Add(cell);
                               }
@@ -1206,7 +1206,7 @@ namespace TelroRel
                             // after the webservice, filtered by the "suche" field.
                             if (ctl.action == "#refreshlistview")
                             {
-                                string json = Common.Read(ctl.webservice);
+                                string json = Common.Read(Replace(ctl.webservice));
                                 var suche = fields.ContainsKey("suche") ? fields["suche"].ToLower() : null;
                                 listview.ItemsSource = ListViewBuildList(json, suche);
                             }
@@ -1582,7 +1582,7 @@ namespace TelroRel
                         {
                             foreach (ListItem itm in daten)
                             {
-                                if (itm.icon.StartsWith("http"))
+                                if (itm.icon != null && itm.icon.StartsWith("http"))
                                 {
                                     itm.icon = GetImageFile(itm.icon, "Icons");
                                 }
@@ -1594,8 +1594,8 @@ namespace TelroRel
                 if (Cal != null)
                 {
                     Cal.Events = Events;
-                    // Clearing Cal here also disables the date prefill for search bars and the
-                    // SelectedDate handler's target for later builds.
+                    // Clearing Cal here also disables the date prefill for search bars for later
+                    // builds.
                     Cal = null;
                 }
             }
