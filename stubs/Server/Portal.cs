@@ -20,6 +20,7 @@ namespace TelroRel.Server
         private readonly Dictionary<string, JsonObject> tokens = new Dictionary<string, JsonObject>();
         private readonly Dictionary<string, JsonObject> stored = new Dictionary<string, JsonObject>();
         private readonly Dictionary<string, int> seen = new Dictionary<string, int>();
+        private readonly HashSet<string> read = new HashSet<string>();
         private readonly Dictionary<string, byte[]> fotos = new Dictionary<string, byte[]>();
         private readonly List<JsonObject> chat = new List<JsonObject>();
         private readonly JsonArray users;
@@ -169,8 +170,14 @@ namespace TelroRel.Server
                 return Chat(user, token, query["lastid"], posted);
             if (action == "saveprofil")
             {
-                Fields(user, "profil").Merge(posted);
+                user.Merge(posted);
                 return new JsonObject { ["token"] = token, ["ok"] = "Profil gespeichert" }.ToJsonString();
+            }
+            if (action == "mitteilung")
+            {
+                var row = Rows("nachrichten").First(r => (string)r["id"] == query["id"]);
+                read.Add(user["benutzer"] + "/nachrichten/" + row["id"]);
+                return "<h3>" + row["caption"] + "</h3>" + row["html"];
             }
             if (action == "mitgliedsuche")
             {
@@ -201,18 +208,15 @@ namespace TelroRel.Server
         }
 
         /// <summary>
-        /// What the member stored in a form, starting from the form's fields and the member's
-        /// own data.
+        /// A form's fields: its defaults, the member's own data, then what the member posted.
         /// </summary>
         private JsonObject Fields(JsonObject user, string form)
         {
-            var key = user["benutzer"] + "/" + form;
-            if (!stored.ContainsKey(key))
-            {
-                stored[key] = forms[form]?["felder"]?.DeepClone().AsObject() ?? new JsonObject();
-                stored[key].Merge(user.DeepClone().AsObject().Without("passwort"));
-            }
-            return stored[key];
+            var fields = forms[form]?["felder"]?.DeepClone().AsObject() ?? new JsonObject();
+            fields.Merge(user.DeepClone().AsObject().Without("passwort"));
+            if (stored.TryGetValue(user["benutzer"] + "/" + form, out var posted))
+                fields.Merge(posted);
+            return fields;
         }
 
         private string Form(string action, JsonObject user, JsonObject posted)
@@ -232,7 +236,10 @@ namespace TelroRel.Server
                 fotos[name] = Convert.FromBase64String((string)posted["foto"]);
                 posted["foto"] = name;
             }
-            fields.Merge(posted);
+            var key = user["benutzer"] + "/" + action;
+            if (!stored.ContainsKey(key))
+                stored[key] = new JsonObject();
+            stored[key].Merge(posted);
             var answer = form["antwort"]?.DeepClone().AsObject() ?? new JsonObject();
             if (form["ok"] != null)
                 answer["ok"] = posted.Aggregate((string)form["ok"], (t, p) => t.Replace("#" + p.Key + "#", p.Value?.ToString()));
@@ -249,7 +256,7 @@ namespace TelroRel.Server
             var list = Read("listen/" + action + ".json");
             if (list["recht"] != null && !((string)user["status"]).Contains((string)list["recht"]))
                 return "ERROR:Keine Berechtigung für diese Liste.|ACTION:#close";
-            var rows = Rows(action);
+            var rows = Rows(action).Where(r => !read.Contains(user["benutzer"] + "/" + action + "/" + r["id"])).ToList();
             foreach (var row in rows.Where(r => r["tage"] != null))
             {
                 var dates = row["tage"].AsArray().Select(d => DateTime.Today.AddDays((int)d)).ToList();
