@@ -252,7 +252,7 @@ namespace TelroRel.Host
             if (page == null)
                 return sb.AppendLine("(keine Seite)").ToString();
             Phone.Badges.TryGetValue(page, out var badge);
-            sb.AppendLine("=== " + page.Title + (string.IsNullOrEmpty(badge) ? "" : " (" + badge + ")") + " ===");
+            sb.AppendLine("=== " + page.Title + (string.IsNullOrEmpty(badge) ? "" : " (" + badge + ")") + (page.BackgroundColor.Luminosity < 0.5 ? " [dunkel]" : "") + " ===");
             foreach (var item in page.ToolbarItems)
             {
                 var menu = item;
@@ -284,7 +284,7 @@ namespace TelroRel.Host
                     RenderLabel(sb, label, indent);
                     break;
                 case Button button:
-                    sb.AppendLine(indent + Number(_ => button.SendClicked()) + "Knopf: " + button.Text + (button.IsEnabled ? "" : " (gesperrt)"));
+                    sb.AppendLine(indent + Number(_ => button.SendClicked()) + "Knopf: " + button.Text.Replace("\n", " ") + (button.IsEnabled ? "" : " (gesperrt)"));
                     break;
                 case ImageButton imageButton:
                     sb.AppendLine(indent + Number(_ => imageButton.SendClicked()) + "Bildknopf: " + SourceText(imageButton.Source));
@@ -298,13 +298,13 @@ namespace TelroRel.Host
                     sb.AppendLine(indent + (tap == null ? "" : Number(_ => tap.SendTapped(image))) + "Bild: " + SourceText(image.Source));
                     break;
                 case Entry entry:
-                    sb.AppendLine(indent + Number(text => entry.Text = text) + "Feld" + (entry.IsPassword ? " (Passwort)" : "") + (entry.IsEnabled ? "" : " (gesperrt)") + ": " + entry.Text);
+                    sb.AppendLine(indent + Number(text => entry.Text = text ?? entry.Text) + "Feld" + (entry.IsPassword ? " (Passwort)" : "") + (entry.IsEnabled ? "" : " (gesperrt)") + ": " + entry.Text);
                     break;
                 case Editor editor:
-                    sb.AppendLine(indent + Number(text => editor.Text = text) + "Textfeld: " + editor.Text);
+                    sb.AppendLine(indent + Number(text => editor.Text = text ?? editor.Text) + "Textfeld: " + editor.Text);
                     break;
                 case SearchBar search:
-                    sb.AppendLine(indent + Number(text => search.Text = text) + "Suche: " + search.Text);
+                    sb.AppendLine(indent + Number(text => search.Text = text ?? search.Text) + "Suche: " + search.Text);
                     break;
                 case Picker picker:
                     var options = picker.ItemsSource == null ? new List<object>() : picker.ItemsSource.Cast<object>().ToList();
@@ -360,7 +360,7 @@ namespace TelroRel.Host
                     break;
                 case Grid grid:
                     foreach (var child in grid.Children)
-                        RenderView(sb, child, indent + (Grid.GetColumnSpan(child) == 2 ? (Grid.GetColumn(child) == 0 ? "< " : "> ") : ""));
+                        RenderView(sb, child, indent + (Grid.GetColumnSpan(child) == 2 ? (Grid.GetColumn(child) == 0 ? "« " : "» ") : ""));
                     break;
                 case Layout<View> layout:
                     foreach (var child in layout.Children)
@@ -426,7 +426,7 @@ namespace TelroRel.Host
 
         private static string HtmlText(string html)
         {
-            html = Regex.Replace(html, "<br>|<hr>", "\n", RegexOptions.IgnoreCase);
+            html = Regex.Replace(html, "<br>|<hr>|</h3>|</p>", "\n", RegexOptions.IgnoreCase);
             return Regex.Replace(html, "<.*?>", "").Trim().Replace("\n", "\n    ");
         }
 
