@@ -15,7 +15,10 @@ namespace TelroRel.Tests
         {
             using (var phone = new Phone(server: true).Login())
             {
-                Assert.Contains("Zeile | Weihnachtsfeier", phone.Tap("Knopf: Termine"));
+                var month = phone.Tap("Knopf: Termine");
+                Assert.Contains("Zeile | Weihnachtsfeier", month);
+                Assert.DoesNotContain("Vorstandssitzung", month);
+                Assert.Matches(@"\] " + DateTime.Today.Day + @"\* ", month);
                 // A day of this month without the Weihnachtsfeier (today and in ten days).
                 var day = DateTime.Today.AddDays(DateTime.Today.AddDays(2).Month == DateTime.Today.Month ? 2 : -1);
                 var text = phone.Do("tap " + Regex.Match(phone.Text, @"\[(\d+)\] " + day.Day + @"\*? ").Groups[1].Value);

@@ -37,11 +37,28 @@ namespace TelroRel.Tests
         }
 
         /// <summary>
+        /// Ends the app and starts it again on the same data folder.
+        /// </summary>
+        public Phone Restart(bool iOS = false)
+        {
+            Screen.Dispose();
+            Screen = new Screen(Portal.Url, Data, iOS);
+            Text = Screen.Output();
+            return this;
+        }
+
+        /// <summary>
         /// Logs in as anna; the member's start page shows.
         /// </summary>
         public Phone Login()
         {
             Do("type 1 anna", "type 2 verein", "tap 3");
+            return this;
+        }
+
+        public Phone Back()
+        {
+            Do("back");
             return this;
         }
 

@@ -252,7 +252,7 @@ namespace TelroRel.Host
             if (page == null)
                 return sb.AppendLine("(keine Seite)").ToString();
             Phone.Badges.TryGetValue(page, out var badge);
-            sb.AppendLine("=== " + page.Title + (string.IsNullOrEmpty(badge) ? "" : " (" + badge + ")") + (page.BackgroundColor.Luminosity < 0.5 ? " [dunkel]" : "") + " ===");
+            sb.AppendLine("=== " + page.Title + (string.IsNullOrEmpty(badge) ? "" : " (" + badge + ")") + (page.BackgroundColor != Color.Default && page.BackgroundColor.Luminosity < 0.5 ? " [dunkel]" : "") + " ===");
             foreach (var item in page.ToolbarItems)
             {
                 var menu = item;
