@@ -68,6 +68,29 @@ namespace TelroRel.Tests
         }
     
         [Fact]
+        public void FormAnswersSelectionErrorsAndCloseActions()
+        {
+            using (var phone = new Phone(server: true).Login())
+            {
+                phone.Tap("Knopf: Mitglied suchen");
+                Assert.Contains("Meldung Fehler: Kein Mitglied mit der Nummer 999", phone.Do("type 1 999", "tap 2"));
+                Assert.Contains("=== Clara Dorn ===", phone.Do("type 1 1003", "tap 2"));
+                phone.Back().Back().Tap("Knopf: Umfragen");
+                Assert.Contains("Meldung Fehler: Bitte wählen Sie eine Antwort", phone.Tap("Knopf: Abstimmen"));
+                Assert.Contains("Meldung Hinweis: Danke für Ihre Stimme: See", phone.Do("tap " + phone.Number("See"), "tap " + phone.Number("Knopf: Abstimmen")));
+                phone.Tap("Zur Abstimmung");
+                var text = phone.Tap("Knopf: Abstimmen");
+                Assert.Contains("Meldung Fehler: Die Abstimmung ist beendet.", text);
+                Assert.Contains("Knopf: Zur Abstimmung", text);
+                phone.Back().Tap("Knopf: Termine");
+                Assert.DoesNotContain("Vorstandssitzung", phone.Text);
+                text = phone.Do("tap " + phone.Number("Zeile | Training"), "tap 1");
+                Assert.Contains("Meldung Hinweis: Zusage gespeichert", text);
+                Assert.Contains("Zeile | Vorstandssitzung", text);
+            }
+        }
+
+        [Fact]
         public void SavedProfileKeepsTokenAndRebuildsStart()
         {
             using (var phone = new Phone(server: true).Login())
