@@ -205,6 +205,7 @@ namespace TelroRel.Tests
                 App.masterMainPage.configuration = new Ini("ansicht=gross\n");
                 var text = phone.Tap("Menü: Info");
                 Assert.Contains("Web: Hallo Gast", text);
+                Assert.Contains("Version:  " + typeof(App).Assembly.GetName().Version, text);
                 Assert.Contains("Token: " + App.token, text);
                 Assert.Contains("Konto: 0", text);
                 Assert.Contains("Einstellungen: ansicht: gross", text);
