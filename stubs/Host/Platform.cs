@@ -35,18 +35,6 @@ namespace TelroRel.Host
             queue.Add(() => d(state));
         }
 
-        public override void Send(SendOrPostCallback d, object state)
-        {
-            if (Thread.CurrentThread == Thread)
-                d(state);
-            else
-            {
-                var done = new ManualResetEventSlim();
-                queue.Add(() => { try { d(state); } finally { done.Set(); } });
-                done.Wait();
-            }
-        }
-
         public override void OperationStarted()
         {
             Interlocked.Increment(ref operations);
