@@ -185,7 +185,7 @@ namespace TelroRel.Host
                 case "type":
                 case "pick":
                 case "scan":
-                    Target(parts[1])(parts.Length > 2 ? parts[2] : "");
+                    Target(parts[1])(parts.Length > 2 ? parts[2].Replace("\\n", "\n") : "");
                     break;
                 case "back":
                     App.MainPage.Navigation.PopAsync();
