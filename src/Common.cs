@@ -149,6 +149,7 @@ namespace TelroRel
         /// </summary>
         public static async void CallWebservice(string webservice, string postdata, WebserviceDelegate success, WebserviceDelegate error = null, bool cache = false, bool deltasync = false)
         {
+            var token = App.cts.Token;
             try
             {
                 if (!init)
@@ -205,6 +206,8 @@ namespace TelroRel
                             // If the delta reply is not a JSON list, this throws and the catch
                             // path hands back the old cache instead.
                             var dataNew = JsonConvert.DeserializeObject<List<ListItem>>(txt);
+                            // Only the chat syncs by delta, and its links hold the flags l, r, i
+                            // and u: cached messages are read now, so their "u" goes.
                             foreach( var li in dataAlt )
                             {
                                 li.link = li.link.Replace("u", "");
@@ -234,7 +237,7 @@ namespace TelroRel
                     }
                 }
             }
-            catch (OperationCanceledException ex)
+            catch (OperationCanceledException ex) when (token.IsCancellationRequested)
             {
             }
             catch (Exception ex)
@@ -290,8 +293,8 @@ namespace TelroRel
         }
         
         /// <summary>
-        /// Streams the reply straight to dst without holding the whole body in memory. File.Open
-        /// with Create truncates any existing dst first.
+        /// Streams the reply straight to dst.part without holding the whole body in memory, and
+        /// moves it over dst only once it is complete, so a failed download leaves dst as it was.
         /// </summary>
         public static async void DownloadFile(Uri uri, string dst, WebserviceDelegate0 success, WebserviceDelegate0 error = null)
         {
@@ -299,13 +302,15 @@ namespace TelroRel
             {
             using (HttpClient client = new HttpClient())
             using (HttpResponseMessage response = await client.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, App.cts.Token))
-            using (Stream streamToReadFrom = await response.Content.ReadAsStreamAsync())
-            using (Stream streamToWriteTo = File.Open(dst, FileMode.Create))
+            using (Stream streamToReadFrom = await response.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
+            using (Stream streamToWriteTo = File.Open(dst + ".part", FileMode.Create))
             {
                 // 81920 bytes per chunk. App.cts can stop the copy, and cancellation reports
                 // error.
                 await streamToReadFrom.CopyToAsync(streamToWriteTo, 81920, App.cts.Token);
             }
+            File.Delete(dst);
+            File.Move(dst + ".part", dst);
             if (success != null)
                 success();
             }
@@ -333,10 +338,11 @@ namespace TelroRel
         
         /// <summary>
         /// All results, including failures, go to success. Failures are prefixed "error:", and a
-        /// fix is sent as "lat/lon/alt". Cancellation reports nothing.
+        /// fix is sent as "lat/lon/alt". Cancelling App.cts reports nothing.
         /// </summary>
         public static async void GetGeoPos(WebserviceDelegate success = null)
         {
+            var token = App.cts.Token;
             if(String.IsNullOrEmpty(App.token))
             {
                 if (success != null)
@@ -374,7 +380,7 @@ namespace TelroRel
                         success("error:unable to get location");
                 }
             }
-            catch (OperationCanceledException ex)
+            catch (OperationCanceledException ex) when (token.IsCancellationRequested)
             {
             }
             catch (Exception ex)
@@ -464,7 +470,8 @@ namespace TelroRel
         /// <summary>
         /// Each line is trimmed and split at the first "="; everything after it becomes the value.
         /// For example, "a = b" gives key "a" and value " b". A line without "=" becomes a key with
-        /// an empty value. A repeated key throws ArgumentException from Dictionary.Add.
+        /// an empty value, and a line with an empty key is skipped. A repeated key throws
+        /// ArgumentException from Dictionary.Add.
         /// </summary>
         public Ini(string iniData)
         {
@@ -472,7 +479,8 @@ namespace TelroRel
             {
                 var line = Common.ParseLine(ref iniData).Trim();
                 var key = Common.Parse(ref line, "=").Trim();
-                data.Add(key, line);
+                if (key != "")
+                    data.Add(key, line);
             }
         }
         /// <summary>

@@ -270,6 +270,13 @@ namespace TelroRel.Tests
                 Assert.Contains("Öffne Datei Satzung.pdf mit application/pdf: " + Path.Combine(phone.Data, "Dateien", "Satzung.pdf"), text);
                 Assert.Contains("Meldung Fehler: Download nicht möglich", phone.Do("tap " + phone.Number("Altes Protokoll"), "yes"));
                 Assert.False(File.Exists(Path.Combine(phone.Data, "Protokoll.txt")));
+                Assert.Contains("Meldung Fehler: Download nicht möglich", phone.Do("tap " + phone.Number("Kassenbericht"), "yes"));
+                phone.Answer("HTTP/1.1 200 OK\r\nContent-Length: 1000\r\n\r\nDie Beitragsordnung");
+                Assert.Contains("Meldung Fehler: Download nicht möglich", phone.Do("tap " + phone.Number("Beitragsordnung"), "yes"));
+                Assert.Contains("Öffne Datei Satzung.pdf", phone.Do("tap " + phone.Number("Satzung"), "yes"));
+                foreach (var name in new[] { "Kassenbericht.pdf", "Beitragsordnung.txt" })
+                    Assert.False(File.Exists(Path.Combine(phone.Data, "Dateien", name)));
+                Assert.Equal(File.ReadAllText(Path.Combine(System.AppContext.BaseDirectory, "Portal", "dateien", "Satzung.pdf")), File.ReadAllText(Path.Combine(phone.Data, "Dateien", "Satzung.pdf")));
             }
         }
 
@@ -297,6 +304,8 @@ namespace TelroRel.Tests
                 Assert.Equal("ansicht=gross\nnotiz=Bitte anrufen\n", File.ReadAllText(Path.Combine(phone.Data, "config.txt")));
                 Assert.Contains("Gespeichert: ansicht: gross notiz: Bitte anrufen", phone.Tap("Knopf: Einstellungen").Replace("\n", " "));
                 Assert.Contains("Auswahl: Groß", phone.Text);
+                Assert.DoesNotContain("Fehler", phone.Do("type 2 Bitte anrufen\\n\\nab 18 Uhr\\n\\nDanke", "tap 3"));
+                Assert.Contains("Angemeldet als:", phone.Restart().Text);
             }
         }
 
@@ -434,6 +443,10 @@ namespace TelroRel.Tests
                 Assert.Contains("Satzung", phone.Tap("Knopf: Dokumente"));
                 Assert.Contains("Öffne Datei Satzung.pdf", phone.Do("tap " + phone.Number("Satzung"), "yes"));
                 Assert.DoesNotContain("Zeile", phone.Back().Tap("Knopf: Galerie"));
+                // A portal that takes the call and never answers: after HttpClient's 100 s the
+                // cached layout shows.
+                phone.Answer(null).Restart().Screen.Pump(90000);
+                Assert.Contains("Menü: Info", phone.Screen.Output());
             }
         }
     }

@@ -20,6 +20,7 @@ namespace TelroRel.Tests
     {
         public readonly string Data = Path.Combine(Path.GetTempPath(), "telrorel-" + Guid.NewGuid().ToString("N"));
         public Portal Portal;
+        public TcpListener Other;
         public Screen Screen;
         public string Text;
         public string Reports = "";
@@ -97,6 +98,34 @@ namespace TelroRel.Tests
         }
 
         /// <summary>
+        /// Stops the portal and answers every request on its port with reply, a raw HTTP answer;
+        /// with null, connections are taken and never answered.
+        /// </summary>
+        public Phone Answer(string reply)
+        {
+            Portal.Dispose();
+            Other = new TcpListener(IPAddress.Loopback, new Uri(Portal.Url).Port);
+            Other.Start();
+            if (reply != null)
+                new Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                            using (var client = Other.AcceptTcpClient())
+                            {
+                                client.GetStream().Read(new byte[8192], 0, 8192);
+                                client.GetStream().Write(System.Text.Encoding.UTF8.GetBytes(reply));
+                            }
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }) { IsBackground = true }.Start();
+            return this;
+        }
+
+        /// <summary>
         /// Runs the commands one after another; Text holds what the last one showed.
         /// </summary>
         public string Do(params string[] commands)
@@ -110,6 +139,7 @@ namespace TelroRel.Tests
         {
             Screen.Dispose();
             Portal.Dispose();
+            Other?.Stop();
             Directory.Delete(Data, true);
         }
     }
