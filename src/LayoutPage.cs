@@ -349,7 +349,7 @@ namespace TelroRel
                         Entry field = new Entry();
                         // The value is first looked up as a key in the loaded fields; otherwise it
                         // is used as literal text after placeholder replacement.
-                        field.Text = fields != null && fields.ContainsKey(ctl.value) ? fields[ctl.value] : Replace(ctl.value);
+                        field.Text = fields != null && ctl.value != null && fields.ContainsKey(ctl.value) ? fields[ctl.value] : Replace(ctl.value);
                         var key = (postprefix == null ? "" : postprefix) + ctl.name;
                         this.postFields.Add(key, field);
                     }
@@ -515,7 +515,7 @@ namespace TelroRel
                                 AutomationProperties.SetIsInAccessibleTree(field, true);
                                 AutomationProperties.SetHelpText(field, ctl.caption.EndsWith(":") ? ctl.caption.Substring(0,ctl.caption.Length-1) : ctl.caption);
                             }
-                            field.Text = fields != null && fields.ContainsKey(ctl.value) ? fields[ctl.value] : "";
+                            field.Text = fields != null && ctl.value != null && fields.ContainsKey(ctl.value) ? fields[ctl.value] : "";
                             field.TextColor = AppColors.EntryText;
                             field.BackgroundColor = GetItemColor(ctl, AppColors.EntryBack, 0);
                             field.PlaceholderColor = GetItemColor(ctl, AppColors.PlaceholdersText, 1);
@@ -904,8 +904,9 @@ namespace TelroRel
 
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        Common.CallWebservice("exeption:" + ex.Message + "\r\n" + ex.StackTrace);
                     }
                 },
                 (result) => {
@@ -1330,6 +1331,7 @@ namespace TelroRel
                         {
                             ms.Write(buffer, 0, read);
                         }
+                        stream.Dispose();
                         (postFields["foto"] as Entry).Text = Convert.ToBase64String(ms.ToArray());
                         // The stream is rewound after the Base64 copy; otherwise the image source
                         // would read from the end and get nothing.
@@ -1361,10 +1363,12 @@ namespace TelroRel
                                 {
                                     ms.Write(buffer, 0, read);
                                 }
+                                stream.Dispose();
                                 (postFields["foto"] as Entry).Text = Convert.ToBase64String(ms.ToArray());
                                 ms.Position = 0;
                                 fotoimage.Source = ImageSource.FromStream(() => ms);
                             }
+                            file.Dispose();
                         }
                         ShowWaiting(false);
                     }
@@ -1451,7 +1455,7 @@ namespace TelroRel
                 else if (action.StartsWith("https://") || action.StartsWith("http://"))
                 {
                     ContentPage webpage = new ContentPage();
-                    webpage.Title = string.IsNullOrEmpty(ctl.caption) ? (string.IsNullOrEmpty(auswahl.caption) ? "" : auswahl.caption) : ctl.caption;
+                    webpage.Title = string.IsNullOrEmpty(ctl.caption) ? (auswahl == null || string.IsNullOrEmpty(auswahl.caption) ? "" : auswahl.caption) : ctl.caption;
 
                     StackLayout stackLayout = new StackLayout();
 
@@ -1675,8 +1679,8 @@ namespace TelroRel
             {
                 try
                 {
-                    WebClient wc = new WebClient();
-                    wc.DownloadFile(url, filename);
+                    using (WebClient wc = new WebClient())
+                        wc.DownloadFile(url, filename);
                 }
                 catch (Exception ex)
                 {
@@ -2060,7 +2064,7 @@ namespace TelroRel
             }
             catch (Exception ex)
             {
-                otherpath = ex.Message;
+                pushtoken = ex.Message;
             }
             try
             {
@@ -2068,7 +2072,7 @@ namespace TelroRel
             }
             catch (Exception ex)
             {
-                otherpath = ex.Message;
+                downloadpath = ex.Message;
             }
             try
             {

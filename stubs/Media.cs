@@ -1,6 +1,7 @@
 // Stand-in for the package Xam.Plugin.Media (Plugin.Media), which no registry here serves: the
 // camera takes the picture that the device hands in. With none handed in, there is no camera.
 // Only the members that TelroRel uses.
+using System;
 using System.IO;
 using System.Threading.Tasks;
 using Plugin.Media.Abstractions;
@@ -11,7 +12,7 @@ namespace Plugin.Media.Abstractions
     {
     }
 
-    public class MediaFile
+    public class MediaFile : IDisposable
     {
         private readonly byte[] data;
 
@@ -23,6 +24,10 @@ namespace Plugin.Media.Abstractions
         public Stream GetStream()
         {
             return new MemoryStream(data);
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -51,7 +51,7 @@ namespace TelroRel.Tests
         {
             using (var phone = new Phone(server: true).Login())
             {
-                phone.Tap("Knopf: Formular");
+                Assert.Matches(@"Nachricht an den Vorstand:\n\[\d+\] Textfeld: \n", phone.Tap("Knopf: Formular"));
                 phone.Do("type 1 ", "tap " + phone.Number("Knopf: Speichern"), "yes");
                 Assert.Contains("Meldung Fehler: Bitte einen Namen eingeben", phone.Text);
                 phone.Do("type 1 Anna B.", "pick " + phone.Number("Auswahl: Fußball") + " Tennis", "pick " + phone.Number("Auswahl: Mittel") + " Groß");
@@ -81,8 +81,8 @@ namespace TelroRel.Tests
                 phone.Tap("Zur Abstimmung");
                 var text = phone.Tap("Knopf: Abstimmen");
                 Assert.Contains("Meldung Fehler: Die Abstimmung ist beendet.", text);
-                Assert.Contains("Knopf: Zur Abstimmung", text);
-                phone.Back().Tap("Knopf: Termine");
+                Assert.Contains("Web: https://www.example.org/abstimmung", text);
+                phone.Back().Back().Back().Tap("Knopf: Termine");
                 Assert.DoesNotContain("Vorstandssitzung", phone.Text);
                 text = phone.Do("tap " + phone.Number("Zeile | Training"), "tap 1");
                 Assert.Contains("Meldung Hinweis: Zusage gespeichert", text);
