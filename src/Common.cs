@@ -158,7 +158,7 @@ namespace TelroRel
                 }
 
                 HttpClient client = new HttpClient();
-                client.MaxResponseContentBufferSize = 2147483647 - 9;
+                client.MaxResponseContentBufferSize = int.MaxValue - 9;
                 int lastid = 0;
                 List<ListItem> dataAlt = null;
                 HttpResponseMessage response;
@@ -281,7 +281,7 @@ namespace TelroRel
                     init = true;
                 }
                 HttpClient client = new HttpClient();
-                client.MaxResponseContentBufferSize = 2147483647 - 9;
+                client.MaxResponseContentBufferSize = int.MaxValue - 9;
                 var uri = GetUri(webservice == null ? null : "action=" + webservice);
                 var response = client.GetAsync(uri).Result;
                 return response.Content.ReadAsStringAsync().Result;

@@ -114,7 +114,6 @@ namespace TelroRel
         {
             try
             {
-                ITelroRel interf = DependencyService.Get<ITelroRel>();
                 postFields = new Dictionary<string, object>();
 
                 if (item.type == "carousel")
@@ -360,10 +359,10 @@ namespace TelroRel
                         {
                             if (!string.IsNullOrEmpty(ctl.caption))
                                 stackLayout.Children.Add(GetLabel(ctl.caption, true));
-                            // "fieldrating" has 11 characters, so the rest of the type is the star
-                            // count. For example, "fieldrating5" gives 5. A type with no number
-                            // fails the conversion and ends the build in the catch.
-                            int anzahl = Convert.ToInt32(ctl.type.Substring(11));
+                            // The rest of the type after "fieldrating" is the star count. For
+                            // example, "fieldrating5" gives 5. A type with no number fails the
+                            // conversion and ends the build in the catch.
+                            int anzahl = Convert.ToInt32(ctl.type.Substring("fieldrating".Length));
                             string sel;
                             if (ctl.value != null && fields != null && fields.ContainsKey(ctl.value))
                                 sel = fields[ctl.value];
@@ -1319,9 +1318,8 @@ namespace TelroRel
                 else if (action == "#bildauswahl")
                 {
                     ShowWaiting(true);
-                    System.IO.Stream stream = null;
                     ITelroRel interf = DependencyService.Get<ITelroRel>();
-                    stream = await interf.GetImageStreamAsync();
+                    System.IO.Stream stream = await interf.GetImageStreamAsync();
                     if (stream != null)
                     {
                         var buffer = new byte[16384];
