@@ -177,9 +177,9 @@ namespace TelroRel
             string rest = Common.Parse(ref link, "#");
             string filepart = rest;
             Common.Parse(ref filepart, "&file=");
-            string t = Common.Parse(ref filepart, "&");
+            string filename = Common.Parse(ref filepart, "&");
             layout.Children.Add(GetLabel("Bild " + nr.ToString() + " / " + links.Length.ToString(), false, true));
-            layout.Children.Add(GetImage(Common.GetUri("action=" + rest), null, "Bildergalerie", t, 200));
+            layout.Children.Add(GetImage(Common.GetUri("action=" + rest), null, "Bildergalerie", filename, 200));
 
             var web = GetWebView();
             web.Source = new HtmlWebViewSource { Html = FormatHtml(Replace(link + (link == "" ? "" : "<HR>") + Auswahl.html)) };
@@ -227,10 +227,10 @@ namespace TelroRel
                             // key. A second photo control on the same page therefore raises inside
                             // the outer try, which stops building the remaining controls.
                             postFields.Add("foto", new Entry());
-                            string t = fields != null && fields.ContainsKey("foto") ? fields["foto"] : "";
+                            string foto = fields != null && fields.ContainsKey("foto") ? fields["foto"] : "";
                             fotoimage = new Image();
-                            if (!string.IsNullOrEmpty(t))
-                                fotoimage.Source = Common.Url + "fotosklein/" + t;
+                            if (!string.IsNullOrEmpty(foto))
+                                fotoimage.Source = Common.Url + "fotosklein/" + foto;
                             stackLayout.Children.Add(fotoimage);
                         }
 
@@ -271,10 +271,10 @@ namespace TelroRel
                         grid.Children.Add(button2, 1, 0);
 
                         postFields.Add("foto", new Entry());
-                        string t = fields != null && fields.ContainsKey("foto") ? fields["foto"] : "";
+                        string foto = fields != null && fields.ContainsKey("foto") ? fields["foto"] : "";
                         fotoimage = new Image();
-                        if (!string.IsNullOrEmpty(t))
-                            fotoimage.Source = Common.Url + "fotosklein/" + t;
+                        if (!string.IsNullOrEmpty(foto))
+                            fotoimage.Source = Common.Url + "fotosklein/" + foto;
                         stackLayout.Children.Add(fotoimage);
                     }
                     else if (ctl.type == "image")
@@ -789,8 +789,8 @@ namespace TelroRel
                 label2.SetBinding(Label.TextColorProperty, "detailscolor");
                 Common.SetFont(label2);
 
-                var label3 = new Badge(20, 10);
-                label3.SetBinding(Badge.TextProperty, "badge");
+                var badge = new Badge(20, 10);
+                badge.SetBinding(Badge.TextProperty, "badge");
 
                 var image = new Plugin.CrossPlatformTintedImage.Abstractions.TintedImage();
                 image.Margin = new Thickness(7, 6, 15, 6);
@@ -806,9 +806,9 @@ namespace TelroRel
                 root.Children.Add(image, 0, 0);
                 root.Children.Add(label1, 1, 0);
                 root.Children.Add(label2, 1, 1);
-                root.Children.Add(label3, 2, 0);
+                root.Children.Add(badge, 2, 0);
                 Grid.SetRowSpan(image, 2);
-                Grid.SetRowSpan(label3, 2);
+                Grid.SetRowSpan(badge, 2);
 
                 return new ExtendedViewCell
                 {
@@ -1924,10 +1924,10 @@ namespace TelroRel
             rawText = rawText.Replace("<A", "<a").Replace("</A", "</a");
             // Anchors are matched lazily so that each "<a ...>...</a>" becomes its own section.
             // The visible text has its tags stripped, and the link is the quoted href value.
-            var regex = System.Text.RegularExpressions.Regex.Matches(rawText, "(<a.*?>.*?</a>)", System.Text.RegularExpressions.RegexOptions.Singleline);
+            var matches = System.Text.RegularExpressions.Regex.Matches(rawText, "(<a.*?>.*?</a>)", System.Text.RegularExpressions.RegexOptions.Singleline);
             IList<StringSection> sections = new List<StringSection>();
             int lastIndex = 0;
-            foreach (System.Text.RegularExpressions.Match match in regex)
+            foreach (System.Text.RegularExpressions.Match match in matches)
             {
                 var value = match.Value;
 
@@ -2151,8 +2151,8 @@ namespace TelroRel
                     // as a substring of the control's status. For example, selection "a|b" and
                     // control "bc" match on "b".
                     bool ok = false;
-                    var a = Auswahl.status.Split('|');
-                    foreach (string status in a)
+                    var statuses = Auswahl.status.Split('|');
+                    foreach (string status in statuses)
                         ok = ok || ctl.status.Contains(status);
                     if (!ok)
                         return null;
